@@ -1,0 +1,81 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace obbeto
+{
+    /// <summary>
+    /// Wraps a native certificate. The descriptive fields are read once in the constructor, while
+    /// GetFingerprint and GetValueAsBoolean query the engine on each call.
+    /// </summary>
+    public class Certificate : SafeHandle, IManagerAware
+    {
+        
+        public string Name { get; private set; }
+
+        public string Cpf { get; private set; }
+
+        public string Cnpj { get; private set; }
+        
+        public string IssuerName { get; private set; }
+
+        public string ValidityNotAfter { get; private set; }
+
+        public string ValidityNotBefore { get; private set; }
+
+        public string SerialNumber { get; private set; }
+
+        public ValriFenResourceManager_UsingClauseRequired Manager { get; set; }
+
+        public override bool IsInvalid => (handle == IntPtr.Zero);
+
+        protected internal Certificate(IntPtr pointer) : base(IntPtr.Zero, true)
+        {
+            handle = pointer;
+
+            // PtrToStringAnsi copies each string, so the properties stay valid after the handle is
+            // released. A null native pointer gives a null property.
+            Name             = Marshal.PtrToStringAnsi(NativeMethods.ClassCall(handle, 2, 1));
+            Cpf              = Marshal.PtrToStringAnsi(NativeMethods.ClassCall(handle, 2, 2));
+            Cnpj             = Marshal.PtrToStringAnsi(NativeMethods.ClassCall(handle, 2, 3));
+            IssuerName       = Marshal.PtrToStringAnsi(NativeMethods.ClassCall(handle, 2, 4));
+            ValidityNotAfter = Marshal.PtrToStringAnsi(NativeMethods.ClassCall(handle, 2, 5));
+            ValidityNotBefore = Marshal.PtrToStringAnsi(NativeMethods.ClassCall(handle, 2, 6));
+            SerialNumber = Marshal.PtrToStringAnsi(NativeMethods.ClassCall(handle, 2, 7));
+            
+        }
+
+        public String GetFingerprint()
+        {
+            IntPtr resultPrt = NativeMethods.ClassCall(handle, 2, 8);
+            return Marshal.PtrToStringAnsi(resultPrt);
+        }    
+
+        public Boolean GetValueAsBoolean(String flag)
+        {
+            IntPtr resultPrt = NativeMethods.ClassCall(handle, 2, 9, flag);
+            Int32 resultVar = resultPrt.ToInt32();
+            // Only exactly 1 counts as true. Zero, negative or any other value gives false.
+            return resultVar == 1; // true 
+        }
+
+        public Result GetBytes()
+        {
+            Result result = new Result(NativeMethods.ClassCall(handle, 2, 10));
+            
+            // The Result's Manager is left unset, and Result itself never reads it.
+            Manager._createdSafeHandles.Add(result); // maps object to be destroyed
+
+            return result;
+        }
+
+        protected override bool ReleaseHandle()
+        {
+            if (!IsInvalid)
+            {
+                NativeMethods.freeCertificate(handle);
+                handle = IntPtr.Zero;
+            }
+            return true;
+        }
+    }
+}

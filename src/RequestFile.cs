@@ -1,0 +1,128 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace obbeto
+{
+    /// <summary>
+    /// Configures one file added to a Request through the file's own native handle. Errors are read
+    /// from that handle's exception handler.
+    /// </summary>
+    public class RequestFile : SafeHandle, IManagerAware
+    {
+        /// <summary>
+        /// Public, unlike the other wrappers' constructors. A RequestFile built here is not
+        /// registered with any manager, and Manager stays unset.
+        /// </summary>
+        public RequestFile(IntPtr pointer) : base(IntPtr.Zero, true)
+        {
+            handle = pointer;
+        }
+        public ValriFenResourceManager_UsingClauseRequired Manager { get; set; }
+
+        public override Boolean IsInvalid => (handle == IntPtr.Zero);
+
+        public void ConfigurationSetImageBase64(String base64Data)
+        {
+            NativeMethods.ClassCall(handle, 9, 3, base64Data);
+            
+            // The handler is checked right after the setter, so a failure is raised by the call
+            // that caused it.
+            var excptrFromRequest = NativeMethods.ClassCall(handle, 9, 7);
+
+            try {
+                // Zero means failure. The message and type are copied before the finally block
+                // frees the handler.
+                if (NativeMethods.ClassCall(excptrFromRequest, 3, 3).ToInt32() == 0)
+                {
+                    var messageExPtr = NativeMethods.ClassCall(excptrFromRequest, 3, 1);
+                    var typeExPtr    = NativeMethods.ClassCall(excptrFromRequest, 3, 2);
+                    var messageEx = Marshal.PtrToStringAnsi(messageExPtr);
+                    var typeEx    = Marshal.PtrToStringAnsi(typeExPtr);
+                    
+                    throw new ValriFenException(messageEx, typeEx);
+                }
+            }
+            finally 
+            {
+                NativeMethods.freeExceptionHandler(excptrFromRequest);    
+            }
+        }
+
+        public void ConfigurationSetImage(byte[] data)
+        {
+            NativeMethods.ClassCall(handle, 9, 1, data);
+            
+            var excptrFromRequest = NativeMethods.ClassCall(handle, 9, 7);
+            try 
+            {
+                if (NativeMethods.ClassCall(excptrFromRequest, 3, 3).ToInt32() == 0)
+                {
+                    var messageExPtr = NativeMethods.ClassCall(excptrFromRequest, 3, 1);
+                    var typeExPtr    = NativeMethods.ClassCall(excptrFromRequest, 3, 2);
+                    var messageEx = Marshal.PtrToStringAnsi(messageExPtr);
+                    var typeEx    = Marshal.PtrToStringAnsi(typeExPtr);
+                    
+                    throw new ValriFenException(messageEx, typeEx);
+                }
+            }
+            finally 
+            {
+                NativeMethods.freeExceptionHandler(excptrFromRequest);    
+            }
+        }
+        
+        public void ConfigurationSetImageFromPath(String path)
+        {
+            NativeMethods.ClassCall(handle, 9, 2, path);
+            
+            var excptrFromRequest = NativeMethods.ClassCall(handle, 9, 7);
+            try 
+            {
+                if (NativeMethods.ClassCall(excptrFromRequest, 3, 3).ToInt32() == 0)
+                {
+                    var messageExPtr = NativeMethods.ClassCall(excptrFromRequest, 3, 1);
+                    var typeExPtr    = NativeMethods.ClassCall(excptrFromRequest, 3, 2);
+                    var messageEx = Marshal.PtrToStringAnsi(messageExPtr);
+                    var typeEx    = Marshal.PtrToStringAnsi(typeExPtr);
+                    
+                    throw new ValriFenException(messageEx, typeEx);
+                }
+            }
+            finally 
+            {
+                NativeMethods.freeExceptionHandler(excptrFromRequest);    
+            }
+        }
+
+        /// <summary>
+        /// No error check follows the position calls, so engine errors here are not raised.
+        /// </summary>
+        public void ConfigurationAddPosition(double x, double y, string pages)
+        {
+            NativeMethods.ClassCall(handle, 9, 4, x, y, pages);
+        }
+
+        public void ConfigurationAddAdvancedPosition(double x, double y, double width, double height, double scale, string pages)
+        {
+            NativeMethods.ClassCall(handle, 9, 5, x, y, width, height, scale, pages);
+        }
+
+        public void ConfigurationUsePlaceHolder(string placeHolder, double x, double y, double width, double height, double scale)
+        {
+            NativeMethods.ClassCall(handle, 9, 6, placeHolder, x, y, width, height, scale);
+        }
+
+        protected override bool ReleaseHandle()
+        {
+            if (!IsInvalid)
+            {
+                // Frees only this file's handle, which was registered with the manager when the
+                // file was added.
+                NativeMethods.freeRequestFile(handle);
+                handle = IntPtr.Zero;
+            }
+            return true;
+        }
+
+    }
+}
