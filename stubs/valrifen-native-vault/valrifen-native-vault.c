@@ -41,11 +41,6 @@ typedef struct {
 } Request;
 typedef struct { int unused; } CertStore, Service;
 
-static char *copy(const char *s)
-{
-    return s ? strdup(s) : NULL;
-}
-
 #define D(i) (*(double *)a[i])
 #define TEXT(i) (a[i] ? (const char *)a[i] : "")
 
@@ -91,7 +86,7 @@ static void clear_error(Error *e)
 static P get_exception(Error *e)
 {
     Error *handler = calloc(1, sizeof *handler);
-    handler->message = copy(e->message);
+    handler->message = e->message ? strdup(e->message) : NULL;
     handler->key = e->key;
     return handler;
 }
@@ -103,6 +98,14 @@ static char *hex(const unsigned char *data, int length)
         sprintf(s + 2 * i, "%02X", data[i]);
     s[2 * length] = 0;
     return s;
+}
+
+static char *fingerprint(const X509 *x509)
+{
+    unsigned char sha1[EVP_MAX_MD_SIZE];
+    unsigned int length = 0;
+    X509_digest(x509, EVP_sha1(), sha1, &length);
+    return hex(sha1, length);
 }
 
 static char *common_name(const X509_NAME *name)
@@ -157,18 +160,16 @@ static Certificate *certificate_new(X509 *x509, EVP_PKEY *key)
     c->text[6] = strdup(serialHex);
     OPENSSL_free(serialHex);
     BN_free(serial);
-    unsigned char sha1[EVP_MAX_MD_SIZE];
-    unsigned int length = 0;
-    X509_digest(x509, EVP_sha1(), sha1, &length);
-    c->text[7] = hex(sha1, length);
+    c->text[7] = fingerprint(x509);
     return c;
 }
 
-static Result *result_new(unsigned char *data, int length)
+/* A Result holding a copy of length bytes of data. */
+static Result *result_copy(const unsigned char *data, int length)
 {
     Result *r = calloc(1, sizeof *r);
-    r->data = data;
-    r->length = length;
+    if (length > 0)
+        memcpy(r->data = malloc(r->length = length), data, length);
     return r;
 }
 
@@ -276,13 +277,10 @@ static P cert_store_call(int method, P *a)
     Certificate *c = NULL;
     for (int i = 0; i < s->count && !c; i++)
     {
-        unsigned char sha1[EVP_MAX_MD_SIZE];
-        unsigned int length = 0;
-        X509_digest(s->certs[i], EVP_sha1(), sha1, &length);
-        char *fingerprint = hex(sha1, length);
-        if (a[0] && strcasecmp(fingerprint, a[0]) == 0)
+        char *text = fingerprint(s->certs[i]);
+        if (a[0] && strcasecmp(text, a[0]) == 0)
             c = certificate_new(s->certs[i], s->keys[i]);
-        free(fingerprint);
+        free(text);
     }
     if (!c)
     {
@@ -314,9 +312,7 @@ static P certificate_call(Certificate *c, int method, P *a)
     {
         unsigned char *der = NULL;
         int length = c->x509 ? i2d_X509(c->x509, &der) : 0;
-        Result *r = result_new(malloc(length > 0 ? length : 1), length > 0 ? length : 0);
-        if (length > 0)
-            memcpy(r->data, der, length);
+        Result *r = result_copy(der, length);
         OPENSSL_free(der);
         return r;
     }
@@ -495,7 +491,7 @@ static Response *process(Request *q)
         if (length > 0)
         {
             r->results = realloc(r->results, (r->count + 1) * sizeof *r->results);
-            r->results[r->count++] = result_new(memcpy(malloc(length), der, length), length);
+            r->results[r->count++] = result_copy(der, length);
         }
         else
             set_error(&r->err, "SignFailed", "Signing failed: %s", ERR_error_string(ERR_get_error(), NULL));
@@ -515,9 +511,8 @@ static P response_call(Response *r, int method, P *a)
     {
         int index = *(int *)a[0];
         if (index >= 0 && index < r->count)
-            return result_new(memcpy(malloc(r->results[index]->length), r->results[index]->data,
-                                     r->results[index]->length), r->results[index]->length);
-        Result *result = result_new(NULL, 0);
+            return result_copy(r->results[index]->data, r->results[index]->length);
+        Result *result = result_copy(NULL, 0);
         set_error(&result->err, "IndexOutOfRange", "Index %d is outside 0..%d", index, r->count - 1);
         return result;
     }
