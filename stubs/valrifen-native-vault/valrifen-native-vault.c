@@ -362,7 +362,7 @@ static int read_bytes(Error *e, int kind, P *a, unsigned char **data, int *lengt
     }
     if (kind == 2)
     {
-        const char *text = a[0] ? a[0] : "";
+        const char *text = TEXT(0);
         int textLength = strlen(text), end = 0;
         EVP_ENCODE_CTX *ctx = EVP_ENCODE_CTX_new();
         *data = malloc(textLength / 4 * 3 + 3);
@@ -457,7 +457,7 @@ static P request_call(Request *q, int method, P *a)
         return rf;
     }
     if (method >= 6 && method <= 8)
-        set_image(&q->err, method == 6 ? 0 : method == 7 ? 1 : 2, a, &q->image, &q->imageLength);
+        set_image(&q->err, method - 6, a, &q->image, &q->imageLength);
     if (method >= 9 && method <= 11)
         add_stamp(&q->stamp, method - 9, a);
     return method == 12 ? get_exception(&q->err) : NULL;
