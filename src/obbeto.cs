@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 using System.Runtime.InteropServices;
-using System.Runtime.InteropServices;
 namespace obbeto
 {
     // 这个类 ValriFenException 提供了一个自定义异常类，继承自 .NET 标准库的 Exception 类，
