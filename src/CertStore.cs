@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
+using static obbeto.NativeMethods;
 
 namespace obbeto
 {
@@ -24,7 +25,7 @@ namespace obbeto
 
         public Certificate GetCertificateByFingerprint(string fingerprint)
         {
-            Certificate certificate = new Certificate(NativeMethods.ClassCall(handle, 1, 2, fingerprint));
+            Certificate certificate = new Certificate(NativeMethods.ClassCall(handle, (int)ClassId.CERT_STORE, (int)CertStoreMethod.GET_CERTIFICATE_BY_FINGERPRINT, fingerprint));
             
             // Registered before the error check so that a certificate whose lookup failed is still
             // released by the manager when the exception below propagates.
@@ -35,15 +36,15 @@ namespace obbeto
             
             // The engine reports errors through a separate exception handler object read from the
             // certificate, not through the return value.
-            IntPtr excptrFromCertificate = NativeMethods.ClassCall(certificate.DangerousGetHandle(), 2, 11);
+            IntPtr excptrFromCertificate = NativeMethods.ClassCall(certificate.DangerousGetHandle(), (int)ClassId.CERT, (int)CertMethod.GET_EXCEPTION);
             try 
             {
                 // A status of zero means failure. The message and type are copied into managed
                 // strings before the finally block frees the handler.
-                if (NativeMethods.ClassCall(excptrFromCertificate, 3, 3).ToInt32() == 0)
+                if (NativeMethods.ClassCall(excptrFromCertificate, (int)ClassId.EXCEPTION_HANDLER, (int)ExceptionHandlerMethod.EMPTY).ToInt32() == 0)
                 {
-                    var messageExPtr = NativeMethods.ClassCall(excptrFromCertificate, 3, 1);
-                    var typeExPtr    = NativeMethods.ClassCall(excptrFromCertificate, 3, 2);
+                    var messageExPtr = NativeMethods.ClassCall(excptrFromCertificate, (int)ClassId.EXCEPTION_HANDLER, (int)ExceptionHandlerMethod.GET_MESSAGE);
+                    var typeExPtr    = NativeMethods.ClassCall(excptrFromCertificate, (int)ClassId.EXCEPTION_HANDLER, (int)ExceptionHandlerMethod.GET_KEY);
                     var messageEx = Marshal.PtrToStringAnsi(messageExPtr);
                     var typeEx    = Marshal.PtrToStringAnsi(typeExPtr);
                     
@@ -61,7 +62,7 @@ namespace obbeto
 
         public StoreReponse GetCertificates()
         {
-            StoreReponse storeReponse = new StoreReponse(NativeMethods.ClassCall(handle, 1, 1));
+            StoreReponse storeReponse = new StoreReponse(NativeMethods.ClassCall(handle, (int)ClassId.CERT_STORE, (int)CertStoreMethod.GET_CERTIFICATES));
             
             // Same order as for certificates: the response is registered before the status check,
             // so a failed response is still released.
@@ -70,13 +71,13 @@ namespace obbeto
             // CertificatesAt registers each certificate through this manager.
             storeReponse.Manager = this.Manager; // passes store manager to response
             
-            IntPtr excptrFromStoreResponse = NativeMethods.ClassCall(storeReponse.DangerousGetHandle(), 8, 3);
+            IntPtr excptrFromStoreResponse = NativeMethods.ClassCall(storeReponse.DangerousGetHandle(), (int)ClassId.STORE_RESPONSE, (int)StoreResponseMethod.GET_EXCEPTION);
             try 
             {
-                if (NativeMethods.ClassCall(excptrFromStoreResponse, 3, 3).ToInt32() == 0)
+                if (NativeMethods.ClassCall(excptrFromStoreResponse, (int)ClassId.EXCEPTION_HANDLER, (int)ExceptionHandlerMethod.EMPTY).ToInt32() == 0)
                 {
-                    var messageExPtr = NativeMethods.ClassCall(excptrFromStoreResponse, 3, 1);
-                    var typeExPtr    = NativeMethods.ClassCall(excptrFromStoreResponse, 3, 2);
+                    var messageExPtr = NativeMethods.ClassCall(excptrFromStoreResponse, (int)ClassId.EXCEPTION_HANDLER, (int)ExceptionHandlerMethod.GET_MESSAGE);
+                    var typeExPtr    = NativeMethods.ClassCall(excptrFromStoreResponse, (int)ClassId.EXCEPTION_HANDLER, (int)ExceptionHandlerMethod.GET_KEY);
                     var messageEx = Marshal.PtrToStringAnsi(messageExPtr);
                     var typeEx    = Marshal.PtrToStringAnsi(typeExPtr);
                     
@@ -93,20 +94,20 @@ namespace obbeto
 
         public StoreReponse GetCertificatesFromFilePath(string path, string password)
         {
-            StoreReponse storeReponse = new StoreReponse(NativeMethods.ClassCall(handle, 1, 3, path, password));
+            StoreReponse storeReponse = new StoreReponse(NativeMethods.ClassCall(handle, (int)ClassId.CERT_STORE, (int)CertStoreMethod.GET_CERTIFICATES_FROM_FILE_PATH, path, password));
             
             // Same handling as GetCertificates. The path and password go to the engine unchecked.
             Manager._createdSafeHandles.Add(storeReponse); // maps object to be destroyed
 
             storeReponse.Manager = this.Manager; // passes store manager to response
             
-            IntPtr excptrFromStoreResponse = NativeMethods.ClassCall(storeReponse.DangerousGetHandle(), 8, 3);
+            IntPtr excptrFromStoreResponse = NativeMethods.ClassCall(storeReponse.DangerousGetHandle(), (int)ClassId.STORE_RESPONSE, (int)StoreResponseMethod.GET_EXCEPTION);
             try 
             {
-                if (NativeMethods.ClassCall(excptrFromStoreResponse, 3, 3).ToInt32() == 0)
+                if (NativeMethods.ClassCall(excptrFromStoreResponse, (int)ClassId.EXCEPTION_HANDLER, (int)ExceptionHandlerMethod.EMPTY).ToInt32() == 0)
                 {
-                    var messageExPtr = NativeMethods.ClassCall(excptrFromStoreResponse, 3, 1);
-                    var typeExPtr    = NativeMethods.ClassCall(excptrFromStoreResponse, 3, 2);
+                    var messageExPtr = NativeMethods.ClassCall(excptrFromStoreResponse, (int)ClassId.EXCEPTION_HANDLER, (int)ExceptionHandlerMethod.GET_MESSAGE);
+                    var typeExPtr    = NativeMethods.ClassCall(excptrFromStoreResponse, (int)ClassId.EXCEPTION_HANDLER, (int)ExceptionHandlerMethod.GET_KEY);
                     var messageEx = Marshal.PtrToStringAnsi(messageExPtr);
                     var typeEx    = Marshal.PtrToStringAnsi(typeExPtr);
                     

@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
+using static obbeto.NativeMethods;
 
 namespace obbeto
 {
@@ -34,25 +35,25 @@ namespace obbeto
 
             // PtrToStringAnsi copies each string, so the properties stay valid after the handle is
             // released. A null native pointer gives a null property.
-            Name             = Marshal.PtrToStringAnsi(NativeMethods.ClassCall(handle, 2, 1));
-            Cpf              = Marshal.PtrToStringAnsi(NativeMethods.ClassCall(handle, 2, 2));
-            Cnpj             = Marshal.PtrToStringAnsi(NativeMethods.ClassCall(handle, 2, 3));
-            IssuerName       = Marshal.PtrToStringAnsi(NativeMethods.ClassCall(handle, 2, 4));
-            ValidityNotAfter = Marshal.PtrToStringAnsi(NativeMethods.ClassCall(handle, 2, 5));
-            ValidityNotBefore = Marshal.PtrToStringAnsi(NativeMethods.ClassCall(handle, 2, 6));
-            SerialNumber = Marshal.PtrToStringAnsi(NativeMethods.ClassCall(handle, 2, 7));
+            Name             = Marshal.PtrToStringAnsi(NativeMethods.ClassCall(handle, (int)ClassId.CERT, (int)CertMethod.NAME));
+            Cpf              = Marshal.PtrToStringAnsi(NativeMethods.ClassCall(handle, (int)ClassId.CERT, (int)CertMethod.CPF));
+            Cnpj             = Marshal.PtrToStringAnsi(NativeMethods.ClassCall(handle, (int)ClassId.CERT, (int)CertMethod.CNPJ));
+            IssuerName       = Marshal.PtrToStringAnsi(NativeMethods.ClassCall(handle, (int)ClassId.CERT, (int)CertMethod.ISSUERNAME));
+            ValidityNotAfter = Marshal.PtrToStringAnsi(NativeMethods.ClassCall(handle, (int)ClassId.CERT, (int)CertMethod.VALIDITY_NOTAFTER));
+            ValidityNotBefore = Marshal.PtrToStringAnsi(NativeMethods.ClassCall(handle, (int)ClassId.CERT, (int)CertMethod.VALIDITY_NOTBEFORE));
+            SerialNumber = Marshal.PtrToStringAnsi(NativeMethods.ClassCall(handle, (int)ClassId.CERT, (int)CertMethod.SERIAL_NUMBER));
             
         }
 
         public String GetFingerprint()
         {
-            IntPtr resultPrt = NativeMethods.ClassCall(handle, 2, 8);
+            IntPtr resultPrt = NativeMethods.ClassCall(handle, (int)ClassId.CERT, (int)CertMethod.GET_FINGERPRINT);
             return Marshal.PtrToStringAnsi(resultPrt);
         }    
 
         public Boolean GetValueAsBoolean(String flag)
         {
-            IntPtr resultPrt = NativeMethods.ClassCall(handle, 2, 9, flag);
+            IntPtr resultPrt = NativeMethods.ClassCall(handle, (int)ClassId.CERT, (int)CertMethod.GET_VALUE_AS_BOOLEAN, flag);
             Int32 resultVar = resultPrt.ToInt32();
             // Only exactly 1 counts as true. Zero, negative or any other value gives false.
             return resultVar == 1; // true 
@@ -60,7 +61,7 @@ namespace obbeto
 
         public Result GetBytes()
         {
-            Result result = new Result(NativeMethods.ClassCall(handle, 2, 10));
+            Result result = new Result(NativeMethods.ClassCall(handle, (int)ClassId.CERT, (int)CertMethod.GET_BYTES));
             
             // The Result's Manager is left unset, and Result itself never reads it.
             Manager._createdSafeHandles.Add(result); // maps object to be destroyed

@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
+using static obbeto.NativeMethods;
 
 namespace obbeto
 {
@@ -23,32 +24,32 @@ namespace obbeto
         {
             // DangerousGetHandle takes no reference count, so nothing here keeps the Certificate
             // from being released while the request may still use this handle.
-            NativeMethods.ClassCall(handle, 4, 1, cert.DangerousGetHandle()); // passing external handle
+            NativeMethods.ClassCall(handle, (int)ClassId.REQUEST, (int)RequestMethod.SET_CERTIFICATE, cert.DangerousGetHandle()); // passing external handle
         }
         
         public void ConfigurationAdd(string conf)
         {
             // No error check follows, so an engine error from this call is not raised here.
-            NativeMethods.ClassCall(handle, 4, 2, conf); 
+            NativeMethods.ClassCall(handle, (int)ClassId.REQUEST, (int)RequestMethod.CONFIGURATION_ADD, conf); 
         }
 
         public RequestFile AddFileFromPath(string path)
         {
             // The new file is registered before its status is checked, so the manager still
             // releases it if the add fails.
-            RequestFile requestFile = new RequestFile(NativeMethods.ClassCall(handle, 4, 3, path));
+            RequestFile requestFile = new RequestFile(NativeMethods.ClassCall(handle, (int)ClassId.REQUEST, (int)RequestMethod.ADD_FILE_FROM_PATH, path));
 
             Manager._createdSafeHandles.Add(requestFile); // maps object to be destroyed
             
             // The add's failure is read from the new RequestFile's handler, not from the request's
             // own.
-            IntPtr excptrFromRequest = NativeMethods.ClassCall(requestFile.DangerousGetHandle(), 9, 7);
+            IntPtr excptrFromRequest = NativeMethods.ClassCall(requestFile.DangerousGetHandle(), (int)ClassId.REQUEST_FILE, (int)RequestFileMethod.GET_EXCEPTION);
             try 
             {
-                if (NativeMethods.ClassCall(excptrFromRequest, 3, 3).ToInt32() == 0)
+                if (NativeMethods.ClassCall(excptrFromRequest, (int)ClassId.EXCEPTION_HANDLER, (int)ExceptionHandlerMethod.EMPTY).ToInt32() == 0)
                 {
-                    var messageExPtr = NativeMethods.ClassCall(excptrFromRequest, 3, 1);
-                    var typeExPtr    = NativeMethods.ClassCall(excptrFromRequest, 3, 2);
+                    var messageExPtr = NativeMethods.ClassCall(excptrFromRequest, (int)ClassId.EXCEPTION_HANDLER, (int)ExceptionHandlerMethod.GET_MESSAGE);
+                    var typeExPtr    = NativeMethods.ClassCall(excptrFromRequest, (int)ClassId.EXCEPTION_HANDLER, (int)ExceptionHandlerMethod.GET_KEY);
                     var messageEx = Marshal.PtrToStringAnsi(messageExPtr);
                     var typeEx    = Marshal.PtrToStringAnsi(typeExPtr);
                     
@@ -68,19 +69,19 @@ namespace obbeto
             
             // The array is passed to the engine as given. Neither null nor empty input is checked
             // here.
-            RequestFile requestFile = new RequestFile(NativeMethods.ClassCall(handle, 4, 4, data));
+            RequestFile requestFile = new RequestFile(NativeMethods.ClassCall(handle, (int)ClassId.REQUEST, (int)RequestMethod.ADD_FILE, data));
 
             Manager._createdSafeHandles.Add(requestFile); // maps object to be destroyed
             
             // Same order as AddFileFromPath: register first, then check the file's own handler.
-            IntPtr excptrFromRequest = NativeMethods.ClassCall(requestFile.DangerousGetHandle(), 9, 7);
+            IntPtr excptrFromRequest = NativeMethods.ClassCall(requestFile.DangerousGetHandle(), (int)ClassId.REQUEST_FILE, (int)RequestFileMethod.GET_EXCEPTION);
             
             try 
             {
-                if (NativeMethods.ClassCall(excptrFromRequest, 3, 3).ToInt32() == 0)
+                if (NativeMethods.ClassCall(excptrFromRequest, (int)ClassId.EXCEPTION_HANDLER, (int)ExceptionHandlerMethod.EMPTY).ToInt32() == 0)
                 {
-                    var messageExPtr = NativeMethods.ClassCall(excptrFromRequest, 3, 1);
-                    var typeExPtr    = NativeMethods.ClassCall(excptrFromRequest, 3, 2);
+                    var messageExPtr = NativeMethods.ClassCall(excptrFromRequest, (int)ClassId.EXCEPTION_HANDLER, (int)ExceptionHandlerMethod.GET_MESSAGE);
+                    var typeExPtr    = NativeMethods.ClassCall(excptrFromRequest, (int)ClassId.EXCEPTION_HANDLER, (int)ExceptionHandlerMethod.GET_KEY);
                     var messageEx = Marshal.PtrToStringAnsi(messageExPtr);
                     var typeEx    = Marshal.PtrToStringAnsi(typeExPtr);
                     
@@ -98,17 +99,17 @@ namespace obbeto
         public RequestFile AddFileBase64(string base64Data)
         {
           
-            RequestFile requestFile = new RequestFile(NativeMethods.ClassCall(handle, 4, 5, base64Data));
+            RequestFile requestFile = new RequestFile(NativeMethods.ClassCall(handle, (int)ClassId.REQUEST, (int)RequestMethod.ADD_FILE_BASE64, base64Data));
 
             Manager._createdSafeHandles.Add(requestFile); // maps object to be destroyed
             
-            IntPtr excptrFromRequest = NativeMethods.ClassCall(requestFile.DangerousGetHandle(), 9, 7);
+            IntPtr excptrFromRequest = NativeMethods.ClassCall(requestFile.DangerousGetHandle(), (int)ClassId.REQUEST_FILE, (int)RequestFileMethod.GET_EXCEPTION);
             try 
             {
-                if (NativeMethods.ClassCall(excptrFromRequest, 3, 3).ToInt32() == 0)
+                if (NativeMethods.ClassCall(excptrFromRequest, (int)ClassId.EXCEPTION_HANDLER, (int)ExceptionHandlerMethod.EMPTY).ToInt32() == 0)
                 {
-                    var messageExPtr = NativeMethods.ClassCall(excptrFromRequest, 3, 1);
-                    var typeExPtr    = NativeMethods.ClassCall(excptrFromRequest, 3, 2);
+                    var messageExPtr = NativeMethods.ClassCall(excptrFromRequest, (int)ClassId.EXCEPTION_HANDLER, (int)ExceptionHandlerMethod.GET_MESSAGE);
+                    var typeExPtr    = NativeMethods.ClassCall(excptrFromRequest, (int)ClassId.EXCEPTION_HANDLER, (int)ExceptionHandlerMethod.GET_KEY);
                     var messageEx = Marshal.PtrToStringAnsi(messageExPtr);
                     var typeEx    = Marshal.PtrToStringAnsi(typeExPtr);
                     
@@ -125,17 +126,17 @@ namespace obbeto
 
         public void  ConfigurationSetImageBase64(String base64Data)
         {
-            NativeMethods.ClassCall(handle, 4, 8, base64Data);
+            NativeMethods.ClassCall(handle, (int)ClassId.REQUEST, (int)RequestMethod.CONFIGURATION_SET_IMAGE_BASE64, base64Data);
             
             // Image errors are read from the request's own handler, unlike file adds, which use
             // the file's handler.
-            var excptrFromRequest = NativeMethods.ClassCall(handle, 4, 12);
+            var excptrFromRequest = NativeMethods.ClassCall(handle, (int)ClassId.REQUEST, (int)RequestMethod.GET_EXCEPTION);
             try 
             {
-                if (NativeMethods.ClassCall(excptrFromRequest, 3, 3).ToInt32() == 0)
+                if (NativeMethods.ClassCall(excptrFromRequest, (int)ClassId.EXCEPTION_HANDLER, (int)ExceptionHandlerMethod.EMPTY).ToInt32() == 0)
                 {
-                    var messageExPtr = NativeMethods.ClassCall(excptrFromRequest, 3, 1);
-                    var typeExPtr    = NativeMethods.ClassCall(excptrFromRequest, 3, 2);
+                    var messageExPtr = NativeMethods.ClassCall(excptrFromRequest, (int)ClassId.EXCEPTION_HANDLER, (int)ExceptionHandlerMethod.GET_MESSAGE);
+                    var typeExPtr    = NativeMethods.ClassCall(excptrFromRequest, (int)ClassId.EXCEPTION_HANDLER, (int)ExceptionHandlerMethod.GET_KEY);
                     var messageEx = Marshal.PtrToStringAnsi(messageExPtr);
                     var typeEx    = Marshal.PtrToStringAnsi(typeExPtr);
                     
@@ -150,15 +151,15 @@ namespace obbeto
 
         public void ConfigurationSetImage(byte[] data)
         {
-            NativeMethods.ClassCall(handle, 4, 6, data);
+            NativeMethods.ClassCall(handle, (int)ClassId.REQUEST, (int)RequestMethod.CONFIGURATION_SET_IMAGE, data);
             
-            var excptrFromRequest = NativeMethods.ClassCall(handle, 4, 12);
+            var excptrFromRequest = NativeMethods.ClassCall(handle, (int)ClassId.REQUEST, (int)RequestMethod.GET_EXCEPTION);
             try 
             {
-                if (NativeMethods.ClassCall(excptrFromRequest, 3, 3).ToInt32() == 0)
+                if (NativeMethods.ClassCall(excptrFromRequest, (int)ClassId.EXCEPTION_HANDLER, (int)ExceptionHandlerMethod.EMPTY).ToInt32() == 0)
                 {
-                    var messageExPtr = NativeMethods.ClassCall(excptrFromRequest, 3, 1);
-                    var typeExPtr    = NativeMethods.ClassCall(excptrFromRequest, 3, 2);
+                    var messageExPtr = NativeMethods.ClassCall(excptrFromRequest, (int)ClassId.EXCEPTION_HANDLER, (int)ExceptionHandlerMethod.GET_MESSAGE);
+                    var typeExPtr    = NativeMethods.ClassCall(excptrFromRequest, (int)ClassId.EXCEPTION_HANDLER, (int)ExceptionHandlerMethod.GET_KEY);
                     var messageEx = Marshal.PtrToStringAnsi(messageExPtr);
                     var typeEx    = Marshal.PtrToStringAnsi(typeExPtr);
                     
@@ -173,15 +174,15 @@ namespace obbeto
 
         public void ConfigurationSetImageFromPath(string path)
         {
-            NativeMethods.ClassCall(handle, 4, 7, path);
+            NativeMethods.ClassCall(handle, (int)ClassId.REQUEST, (int)RequestMethod.CONFIGURATION_SET_IMAGE_FROM_PATH, path);
             
-            var excptrFromRequest = NativeMethods.ClassCall(handle, 4, 12);
+            var excptrFromRequest = NativeMethods.ClassCall(handle, (int)ClassId.REQUEST, (int)RequestMethod.GET_EXCEPTION);
             try 
             {
-                if (NativeMethods.ClassCall(excptrFromRequest, 3, 3).ToInt32() == 0)
+                if (NativeMethods.ClassCall(excptrFromRequest, (int)ClassId.EXCEPTION_HANDLER, (int)ExceptionHandlerMethod.EMPTY).ToInt32() == 0)
                 {
-                    var messageExPtr = NativeMethods.ClassCall(excptrFromRequest, 3, 1);
-                    var typeExPtr    = NativeMethods.ClassCall(excptrFromRequest, 3, 2);
+                    var messageExPtr = NativeMethods.ClassCall(excptrFromRequest, (int)ClassId.EXCEPTION_HANDLER, (int)ExceptionHandlerMethod.GET_MESSAGE);
+                    var typeExPtr    = NativeMethods.ClassCall(excptrFromRequest, (int)ClassId.EXCEPTION_HANDLER, (int)ExceptionHandlerMethod.GET_KEY);
                     var messageEx = Marshal.PtrToStringAnsi(messageExPtr);
                     var typeEx    = Marshal.PtrToStringAnsi(typeExPtr);
                     
@@ -201,17 +202,17 @@ namespace obbeto
         /// </summary>
         public void ConfigurationAddPosition(double x, double y, string pages)
         {
-            NativeMethods.ClassCall(handle, 4, 9, x, y, pages);
+            NativeMethods.ClassCall(handle, (int)ClassId.REQUEST, (int)RequestMethod.CONFIGURATION_ADD_POSITION, x, y, pages);
         }
 
         public void ConfigurationAddAdvancedPosition(double x, double y, double width, double height, double scale, string pages)
         {
-            NativeMethods.ClassCall(handle, 4, 10, x, y, width, height, scale, pages);
+            NativeMethods.ClassCall(handle, (int)ClassId.REQUEST, (int)RequestMethod.CONFIGURATION_ADD_ADVANCED_POSITION, x, y, width, height, scale, pages);
         }
 
         public void ConfigurationUsePlaceHolder(string placeHolder, double x, double y, double width, double height, double scale)
         {
-            NativeMethods.ClassCall(handle, 4, 11, placeHolder, x, y, width, height, scale);
+            NativeMethods.ClassCall(handle, (int)ClassId.REQUEST, (int)RequestMethod.CONFIGURATION_USE_PLACEHOLDER, placeHolder, x, y, width, height, scale);
         }
 
         protected override bool ReleaseHandle()

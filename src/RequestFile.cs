@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
+using static obbeto.NativeMethods;
 
 namespace obbeto
 {
@@ -23,19 +24,19 @@ namespace obbeto
 
         public void ConfigurationSetImageBase64(String base64Data)
         {
-            NativeMethods.ClassCall(handle, 9, 3, base64Data);
+            NativeMethods.ClassCall(handle, (int)ClassId.REQUEST_FILE, (int)RequestFileMethod.CONFIGURATION_SET_IMAGE_BASE64, base64Data);
             
             // The handler is checked right after the setter, so a failure is raised by the call
             // that caused it.
-            var excptrFromRequest = NativeMethods.ClassCall(handle, 9, 7);
+            var excptrFromRequest = NativeMethods.ClassCall(handle, (int)ClassId.REQUEST_FILE, (int)RequestFileMethod.GET_EXCEPTION);
 
             try {
                 // Zero means failure. The message and type are copied before the finally block
                 // frees the handler.
-                if (NativeMethods.ClassCall(excptrFromRequest, 3, 3).ToInt32() == 0)
+                if (NativeMethods.ClassCall(excptrFromRequest, (int)ClassId.EXCEPTION_HANDLER, (int)ExceptionHandlerMethod.EMPTY).ToInt32() == 0)
                 {
-                    var messageExPtr = NativeMethods.ClassCall(excptrFromRequest, 3, 1);
-                    var typeExPtr    = NativeMethods.ClassCall(excptrFromRequest, 3, 2);
+                    var messageExPtr = NativeMethods.ClassCall(excptrFromRequest, (int)ClassId.EXCEPTION_HANDLER, (int)ExceptionHandlerMethod.GET_MESSAGE);
+                    var typeExPtr    = NativeMethods.ClassCall(excptrFromRequest, (int)ClassId.EXCEPTION_HANDLER, (int)ExceptionHandlerMethod.GET_KEY);
                     var messageEx = Marshal.PtrToStringAnsi(messageExPtr);
                     var typeEx    = Marshal.PtrToStringAnsi(typeExPtr);
                     
@@ -50,15 +51,15 @@ namespace obbeto
 
         public void ConfigurationSetImage(byte[] data)
         {
-            NativeMethods.ClassCall(handle, 9, 1, data);
+            NativeMethods.ClassCall(handle, (int)ClassId.REQUEST_FILE, (int)RequestFileMethod.CONFIGURATION_SET_IMAGE, data);
             
-            var excptrFromRequest = NativeMethods.ClassCall(handle, 9, 7);
+            var excptrFromRequest = NativeMethods.ClassCall(handle, (int)ClassId.REQUEST_FILE, (int)RequestFileMethod.GET_EXCEPTION);
             try 
             {
-                if (NativeMethods.ClassCall(excptrFromRequest, 3, 3).ToInt32() == 0)
+                if (NativeMethods.ClassCall(excptrFromRequest, (int)ClassId.EXCEPTION_HANDLER, (int)ExceptionHandlerMethod.EMPTY).ToInt32() == 0)
                 {
-                    var messageExPtr = NativeMethods.ClassCall(excptrFromRequest, 3, 1);
-                    var typeExPtr    = NativeMethods.ClassCall(excptrFromRequest, 3, 2);
+                    var messageExPtr = NativeMethods.ClassCall(excptrFromRequest, (int)ClassId.EXCEPTION_HANDLER, (int)ExceptionHandlerMethod.GET_MESSAGE);
+                    var typeExPtr    = NativeMethods.ClassCall(excptrFromRequest, (int)ClassId.EXCEPTION_HANDLER, (int)ExceptionHandlerMethod.GET_KEY);
                     var messageEx = Marshal.PtrToStringAnsi(messageExPtr);
                     var typeEx    = Marshal.PtrToStringAnsi(typeExPtr);
                     
@@ -73,15 +74,15 @@ namespace obbeto
         
         public void ConfigurationSetImageFromPath(String path)
         {
-            NativeMethods.ClassCall(handle, 9, 2, path);
+            NativeMethods.ClassCall(handle, (int)ClassId.REQUEST_FILE, (int)RequestFileMethod.CONFIGURATION_SET_IMAGE_FROM_PATH, path);
             
-            var excptrFromRequest = NativeMethods.ClassCall(handle, 9, 7);
+            var excptrFromRequest = NativeMethods.ClassCall(handle, (int)ClassId.REQUEST_FILE, (int)RequestFileMethod.GET_EXCEPTION);
             try 
             {
-                if (NativeMethods.ClassCall(excptrFromRequest, 3, 3).ToInt32() == 0)
+                if (NativeMethods.ClassCall(excptrFromRequest, (int)ClassId.EXCEPTION_HANDLER, (int)ExceptionHandlerMethod.EMPTY).ToInt32() == 0)
                 {
-                    var messageExPtr = NativeMethods.ClassCall(excptrFromRequest, 3, 1);
-                    var typeExPtr    = NativeMethods.ClassCall(excptrFromRequest, 3, 2);
+                    var messageExPtr = NativeMethods.ClassCall(excptrFromRequest, (int)ClassId.EXCEPTION_HANDLER, (int)ExceptionHandlerMethod.GET_MESSAGE);
+                    var typeExPtr    = NativeMethods.ClassCall(excptrFromRequest, (int)ClassId.EXCEPTION_HANDLER, (int)ExceptionHandlerMethod.GET_KEY);
                     var messageEx = Marshal.PtrToStringAnsi(messageExPtr);
                     var typeEx    = Marshal.PtrToStringAnsi(typeExPtr);
                     
@@ -99,17 +100,17 @@ namespace obbeto
         /// </summary>
         public void ConfigurationAddPosition(double x, double y, string pages)
         {
-            NativeMethods.ClassCall(handle, 9, 4, x, y, pages);
+            NativeMethods.ClassCall(handle, (int)ClassId.REQUEST_FILE, (int)RequestFileMethod.CONFIGURATION_ADD_POSITION, x, y, pages);
         }
 
         public void ConfigurationAddAdvancedPosition(double x, double y, double width, double height, double scale, string pages)
         {
-            NativeMethods.ClassCall(handle, 9, 5, x, y, width, height, scale, pages);
+            NativeMethods.ClassCall(handle, (int)ClassId.REQUEST_FILE, (int)RequestFileMethod.CONFIGURATION_ADD_ADVANCED_POSITION, x, y, width, height, scale, pages);
         }
 
         public void ConfigurationUsePlaceHolder(string placeHolder, double x, double y, double width, double height, double scale)
         {
-            NativeMethods.ClassCall(handle, 9, 6, placeHolder, x, y, width, height, scale);
+            NativeMethods.ClassCall(handle, (int)ClassId.REQUEST_FILE, (int)RequestFileMethod.CONFIGURATION_USE_PLACEHOLDER, placeHolder, x, y, width, height, scale);
         }
 
         protected override bool ReleaseHandle()

@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
+using static obbeto.NativeMethods;
 
 namespace obbeto
 {
@@ -16,19 +17,19 @@ namespace obbeto
 
         public Result ResultsAt(int index)
         {
-            Result result = new Result(NativeMethods.ClassCall(handle, 6, 2, index));
+            Result result = new Result(NativeMethods.ClassCall(handle, (int)ClassId.RESPONSE, (int)ResponseMethod.RESULTS_AT, index));
             
             // Registered before the error check, so a failed result is still released. Its Manager
             // is left unset, which Result never reads.
             Manager._createdSafeHandles.Add(result); // maps object to be destroyed
             
-            IntPtr excptrFromResult = NativeMethods.ClassCall(result.DangerousGetHandle(), 7, 5);
+            IntPtr excptrFromResult = NativeMethods.ClassCall(result.DangerousGetHandle(), (int)ClassId.RESULT, (int)ResultMethod.GET_EXCEPTION);
             try 
             {
-                if (NativeMethods.ClassCall(excptrFromResult, 3, 3).ToInt32() == 0)
+                if (NativeMethods.ClassCall(excptrFromResult, (int)ClassId.EXCEPTION_HANDLER, (int)ExceptionHandlerMethod.EMPTY).ToInt32() == 0)
                 {
-                    var messageExPtr = NativeMethods.ClassCall(excptrFromResult, 3, 1);
-                    var typeExPtr    = NativeMethods.ClassCall(excptrFromResult, 3, 2);
+                    var messageExPtr = NativeMethods.ClassCall(excptrFromResult, (int)ClassId.EXCEPTION_HANDLER, (int)ExceptionHandlerMethod.GET_MESSAGE);
+                    var typeExPtr    = NativeMethods.ClassCall(excptrFromResult, (int)ClassId.EXCEPTION_HANDLER, (int)ExceptionHandlerMethod.GET_KEY);
                     var messageEx = Marshal.PtrToStringAnsi(messageExPtr);
                     var typeEx    = Marshal.PtrToStringAnsi(typeExPtr);
                     
@@ -47,7 +48,7 @@ namespace obbeto
         {
             // The count is carried in the pointer value. ToInt32 throws OverflowException on a
             // 64-bit process if it exceeds int range.
-            IntPtr sizeFromStoreResponse = NativeMethods.ClassCall(handle, 6, 1);
+            IntPtr sizeFromStoreResponse = NativeMethods.ClassCall(handle, (int)ClassId.RESPONSE, (int)ResponseMethod.RESULTS_SIZE);
             return sizeFromStoreResponse.ToInt32();
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
+using static obbeto.NativeMethods;
 
 namespace obbeto
 {
@@ -22,15 +23,15 @@ namespace obbeto
         {
              // The call's return value is ignored. Failure is detected only through the result's
              // exception handler read next.
-             NativeMethods.ClassCall(handle, 7, 1, path);
+             NativeMethods.ClassCall(handle, (int)ClassId.RESULT, (int)ResultMethod.SAVE_TO_FILE, path);
 
-            var excptrFromResult = NativeMethods.ClassCall(handle, 7, 5);
+            var excptrFromResult = NativeMethods.ClassCall(handle, (int)ClassId.RESULT, (int)ResultMethod.GET_EXCEPTION);
             try 
             {
-                if (NativeMethods.ClassCall(excptrFromResult, 3, 3).ToInt32() == 0)
+                if (NativeMethods.ClassCall(excptrFromResult, (int)ClassId.EXCEPTION_HANDLER, (int)ExceptionHandlerMethod.EMPTY).ToInt32() == 0)
                 {
-                    var messageExPtr = NativeMethods.ClassCall(excptrFromResult, 3, 1);
-                    var typeExPtr    = NativeMethods.ClassCall(excptrFromResult, 3, 2);
+                    var messageExPtr = NativeMethods.ClassCall(excptrFromResult, (int)ClassId.EXCEPTION_HANDLER, (int)ExceptionHandlerMethod.GET_MESSAGE);
+                    var typeExPtr    = NativeMethods.ClassCall(excptrFromResult, (int)ClassId.EXCEPTION_HANDLER, (int)ExceptionHandlerMethod.GET_KEY);
                     var messageEx = Marshal.PtrToStringAnsi(messageExPtr);
                     var typeEx    = Marshal.PtrToStringAnsi(typeExPtr);
                     
@@ -45,7 +46,7 @@ namespace obbeto
 
         public string EncodeToBase64()
         {
-            IntPtr resultCharPtr = NativeMethods.ClassCall(handle, 7, 2);
+            IntPtr resultCharPtr = NativeMethods.ClassCall(handle, (int)ClassId.RESULT, (int)ResultMethod.ENCODE_TO_BASE64);
             return Marshal.PtrToStringAnsi(resultCharPtr);
         }
 
@@ -55,11 +56,11 @@ namespace obbeto
 
             // The length is read first. Zero or negative returns null rather than an empty array,
             // so callers must check for null.
-            int dataLength = NativeMethods.ClassCall(handle, 7, 4).ToInt32();
+            int dataLength = NativeMethods.ClassCall(handle, (int)ClassId.RESULT, (int)ResultMethod.DATA_LENGTH).ToInt32();
             
             if (dataLength > 0) 
             {
-                IntPtr dataPtr = NativeMethods.ClassCall(handle, 7, 3);
+                IntPtr dataPtr = NativeMethods.ClassCall(handle, (int)ClassId.RESULT, (int)ResultMethod.DATA_POINTER);
 
                 managedArray = new byte[dataLength];
                 // Copies into managed memory, so the returned array does not depend on the native

@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
+using static obbeto.NativeMethods;
 
 namespace obbeto
 {
@@ -18,7 +19,7 @@ namespace obbeto
         {
             // The request is passed by raw handle with no reference taken, so it must not be
             // disposed before this call returns.
-            Response response = new Response(NativeMethods.ClassCall(handle, 5, 1, req.DangerousGetHandle()));
+            Response response = new Response(NativeMethods.ClassCall(handle, (int)ClassId.SERVICE, (int)ServiceMethod.PROCESS, req.DangerousGetHandle()));
             
             // Registered before the status check, so a failed response is still released when the
             // exception propagates.
@@ -27,13 +28,13 @@ namespace obbeto
             // ResultsAt registers each Result through this manager.
             response.Manager = Manager;
 
-            var excptrFromResponse = NativeMethods.ClassCall(response.DangerousGetHandle(), 6, 3);
+            var excptrFromResponse = NativeMethods.ClassCall(response.DangerousGetHandle(), (int)ClassId.RESPONSE, (int)ResponseMethod.GET_EXCEPTION);
             try 
             {
-                if (NativeMethods.ClassCall(excptrFromResponse, 3, 3).ToInt32() == 0)
+                if (NativeMethods.ClassCall(excptrFromResponse, (int)ClassId.EXCEPTION_HANDLER, (int)ExceptionHandlerMethod.EMPTY).ToInt32() == 0)
                 {
-                    var messageExPtr = NativeMethods.ClassCall(excptrFromResponse, 3, 1);
-                    var typeExPtr    = NativeMethods.ClassCall(excptrFromResponse, 3, 2);
+                    var messageExPtr = NativeMethods.ClassCall(excptrFromResponse, (int)ClassId.EXCEPTION_HANDLER, (int)ExceptionHandlerMethod.GET_MESSAGE);
+                    var typeExPtr    = NativeMethods.ClassCall(excptrFromResponse, (int)ClassId.EXCEPTION_HANDLER, (int)ExceptionHandlerMethod.GET_KEY);
                     var messageEx = Marshal.PtrToStringAnsi(messageExPtr);
                     var typeEx    = Marshal.PtrToStringAnsi(typeExPtr);
                     

@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
+using static obbeto.NativeMethods;
 
 namespace obbeto
 {
@@ -22,20 +23,20 @@ namespace obbeto
         {
             // Registered with the manager before the error check, so a failed entry is still
             // released when the exception propagates.
-            Certificate certificate = new Certificate(NativeMethods.ClassCall(handle, 8, 2, index));
+            Certificate certificate = new Certificate(NativeMethods.ClassCall(handle, (int)ClassId.STORE_RESPONSE, (int)StoreResponseMethod.CERTIFICATES_AT, index));
             
             Manager._createdSafeHandles.Add(certificate); // maps object to be destroyed
 
             // Passed on so that GetBytes on this certificate can register its Result.
             certificate.Manager = Manager;
             
-            IntPtr excptrFromCertificate = NativeMethods.ClassCall(certificate.DangerousGetHandle(), 2, 11);
+            IntPtr excptrFromCertificate = NativeMethods.ClassCall(certificate.DangerousGetHandle(), (int)ClassId.CERT, (int)CertMethod.GET_EXCEPTION);
             try 
             {
-                if (NativeMethods.ClassCall(excptrFromCertificate, 3, 3).ToInt32() == 0)
+                if (NativeMethods.ClassCall(excptrFromCertificate, (int)ClassId.EXCEPTION_HANDLER, (int)ExceptionHandlerMethod.EMPTY).ToInt32() == 0)
                 {
-                    var messageExPtr = NativeMethods.ClassCall(excptrFromCertificate, 3, 1);
-                    var typeExPtr    = NativeMethods.ClassCall(excptrFromCertificate, 3, 2);
+                    var messageExPtr = NativeMethods.ClassCall(excptrFromCertificate, (int)ClassId.EXCEPTION_HANDLER, (int)ExceptionHandlerMethod.GET_MESSAGE);
+                    var typeExPtr    = NativeMethods.ClassCall(excptrFromCertificate, (int)ClassId.EXCEPTION_HANDLER, (int)ExceptionHandlerMethod.GET_KEY);
                     var messageEx = Marshal.PtrToStringAnsi(messageExPtr);
                     var typeEx    = Marshal.PtrToStringAnsi(typeExPtr);
                     
@@ -54,7 +55,7 @@ namespace obbeto
         {
             // The count comes back in the pointer value. On a 64-bit process ToInt32 throws
             // OverflowException if it does not fit in an int.
-            IntPtr sizeFromStoreResponse = NativeMethods.ClassCall(handle, 8, 1);
+            IntPtr sizeFromStoreResponse = NativeMethods.ClassCall(handle, (int)ClassId.STORE_RESPONSE, (int)StoreResponseMethod.CERTIFICATES_SIZE);
             return sizeFromStoreResponse.ToInt32();
         }
 
