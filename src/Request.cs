@@ -43,13 +43,13 @@ namespace obbeto
             
             // The add's failure is read from the new RequestFile's handler, not from the request's
             // own.
-            IntPtr excptrFromRequest = NativeMethods.ClassCall(requestFile.DangerousGetHandle(), (int)ClassId.REQUEST_FILE, (int)RequestFileMethod.GET_EXCEPTION);
+            IntPtr excptrFromRequestFile = NativeMethods.ClassCall(requestFile.DangerousGetHandle(), (int)ClassId.REQUEST_FILE, (int)RequestFileMethod.GET_EXCEPTION);
             try 
             {
-                if (NativeMethods.ClassCall(excptrFromRequest, (int)ClassId.EXCEPTION_HANDLER, (int)ExceptionHandlerMethod.EMPTY).ToInt32() == 0)
+                if (NativeMethods.ClassCall(excptrFromRequestFile, (int)ClassId.EXCEPTION_HANDLER, (int)ExceptionHandlerMethod.EMPTY).ToInt32() == 0)
                 {
-                    var messageExPtr = NativeMethods.ClassCall(excptrFromRequest, (int)ClassId.EXCEPTION_HANDLER, (int)ExceptionHandlerMethod.GET_MESSAGE);
-                    var typeExPtr    = NativeMethods.ClassCall(excptrFromRequest, (int)ClassId.EXCEPTION_HANDLER, (int)ExceptionHandlerMethod.GET_KEY);
+                    var messageExPtr = NativeMethods.ClassCall(excptrFromRequestFile, (int)ClassId.EXCEPTION_HANDLER, (int)ExceptionHandlerMethod.GET_MESSAGE);
+                    var typeExPtr    = NativeMethods.ClassCall(excptrFromRequestFile, (int)ClassId.EXCEPTION_HANDLER, (int)ExceptionHandlerMethod.GET_KEY);
                     var messageEx = Marshal.PtrToStringAnsi(messageExPtr);
                     var typeEx    = Marshal.PtrToStringAnsi(typeExPtr);
                     
@@ -58,7 +58,7 @@ namespace obbeto
             }
             finally 
             {
-                NativeMethods.freeExceptionHandler(excptrFromRequest);   
+                NativeMethods.freeExceptionHandler(excptrFromRequestFile);   
             }
 
             return requestFile;
@@ -74,14 +74,14 @@ namespace obbeto
             Manager._createdSafeHandles.Add(requestFile); // maps object to be destroyed
             
             // Same order as AddFileFromPath: register first, then check the file's own handler.
-            IntPtr excptrFromRequest = NativeMethods.ClassCall(requestFile.DangerousGetHandle(), (int)ClassId.REQUEST_FILE, (int)RequestFileMethod.GET_EXCEPTION);
+            IntPtr excptrFromRequestFile = NativeMethods.ClassCall(requestFile.DangerousGetHandle(), (int)ClassId.REQUEST_FILE, (int)RequestFileMethod.GET_EXCEPTION);
             
             try 
             {
-                if (NativeMethods.ClassCall(excptrFromRequest, (int)ClassId.EXCEPTION_HANDLER, (int)ExceptionHandlerMethod.EMPTY).ToInt32() == 0)
+                if (NativeMethods.ClassCall(excptrFromRequestFile, (int)ClassId.EXCEPTION_HANDLER, (int)ExceptionHandlerMethod.EMPTY).ToInt32() == 0)
                 {
-                    var messageExPtr = NativeMethods.ClassCall(excptrFromRequest, (int)ClassId.EXCEPTION_HANDLER, (int)ExceptionHandlerMethod.GET_MESSAGE);
-                    var typeExPtr    = NativeMethods.ClassCall(excptrFromRequest, (int)ClassId.EXCEPTION_HANDLER, (int)ExceptionHandlerMethod.GET_KEY);
+                    var messageExPtr = NativeMethods.ClassCall(excptrFromRequestFile, (int)ClassId.EXCEPTION_HANDLER, (int)ExceptionHandlerMethod.GET_MESSAGE);
+                    var typeExPtr    = NativeMethods.ClassCall(excptrFromRequestFile, (int)ClassId.EXCEPTION_HANDLER, (int)ExceptionHandlerMethod.GET_KEY);
                     var messageEx = Marshal.PtrToStringAnsi(messageExPtr);
                     var typeEx    = Marshal.PtrToStringAnsi(typeExPtr);
                     
@@ -90,7 +90,7 @@ namespace obbeto
             }
             finally 
             {
-                NativeMethods.freeExceptionHandler(excptrFromRequest);   
+                NativeMethods.freeExceptionHandler(excptrFromRequestFile);   
             }
 
             return requestFile;
@@ -103,13 +103,13 @@ namespace obbeto
 
             Manager._createdSafeHandles.Add(requestFile); // maps object to be destroyed
             
-            IntPtr excptrFromRequest = NativeMethods.ClassCall(requestFile.DangerousGetHandle(), (int)ClassId.REQUEST_FILE, (int)RequestFileMethod.GET_EXCEPTION);
+            IntPtr excptrFromRequestFile = NativeMethods.ClassCall(requestFile.DangerousGetHandle(), (int)ClassId.REQUEST_FILE, (int)RequestFileMethod.GET_EXCEPTION);
             try 
             {
-                if (NativeMethods.ClassCall(excptrFromRequest, (int)ClassId.EXCEPTION_HANDLER, (int)ExceptionHandlerMethod.EMPTY).ToInt32() == 0)
+                if (NativeMethods.ClassCall(excptrFromRequestFile, (int)ClassId.EXCEPTION_HANDLER, (int)ExceptionHandlerMethod.EMPTY).ToInt32() == 0)
                 {
-                    var messageExPtr = NativeMethods.ClassCall(excptrFromRequest, (int)ClassId.EXCEPTION_HANDLER, (int)ExceptionHandlerMethod.GET_MESSAGE);
-                    var typeExPtr    = NativeMethods.ClassCall(excptrFromRequest, (int)ClassId.EXCEPTION_HANDLER, (int)ExceptionHandlerMethod.GET_KEY);
+                    var messageExPtr = NativeMethods.ClassCall(excptrFromRequestFile, (int)ClassId.EXCEPTION_HANDLER, (int)ExceptionHandlerMethod.GET_MESSAGE);
+                    var typeExPtr    = NativeMethods.ClassCall(excptrFromRequestFile, (int)ClassId.EXCEPTION_HANDLER, (int)ExceptionHandlerMethod.GET_KEY);
                     var messageEx = Marshal.PtrToStringAnsi(messageExPtr);
                     var typeEx    = Marshal.PtrToStringAnsi(typeExPtr);
                     
@@ -118,7 +118,7 @@ namespace obbeto
             }
             finally 
             {
-                NativeMethods.freeExceptionHandler(excptrFromRequest);   
+                NativeMethods.freeExceptionHandler(excptrFromRequestFile);   
             }
 
             return requestFile;

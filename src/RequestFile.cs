@@ -28,15 +28,15 @@ namespace obbeto
             
             // The handler is checked right after the setter, so a failure is raised by the call
             // that caused it.
-            var excptrFromRequest = NativeMethods.ClassCall(handle, (int)ClassId.REQUEST_FILE, (int)RequestFileMethod.GET_EXCEPTION);
+            var excptrFromRequestFile = NativeMethods.ClassCall(handle, (int)ClassId.REQUEST_FILE, (int)RequestFileMethod.GET_EXCEPTION);
 
             try {
                 // Zero means failure. The message and type are copied before the finally block
                 // frees the handler.
-                if (NativeMethods.ClassCall(excptrFromRequest, (int)ClassId.EXCEPTION_HANDLER, (int)ExceptionHandlerMethod.EMPTY).ToInt32() == 0)
+                if (NativeMethods.ClassCall(excptrFromRequestFile, (int)ClassId.EXCEPTION_HANDLER, (int)ExceptionHandlerMethod.EMPTY).ToInt32() == 0)
                 {
-                    var messageExPtr = NativeMethods.ClassCall(excptrFromRequest, (int)ClassId.EXCEPTION_HANDLER, (int)ExceptionHandlerMethod.GET_MESSAGE);
-                    var typeExPtr    = NativeMethods.ClassCall(excptrFromRequest, (int)ClassId.EXCEPTION_HANDLER, (int)ExceptionHandlerMethod.GET_KEY);
+                    var messageExPtr = NativeMethods.ClassCall(excptrFromRequestFile, (int)ClassId.EXCEPTION_HANDLER, (int)ExceptionHandlerMethod.GET_MESSAGE);
+                    var typeExPtr    = NativeMethods.ClassCall(excptrFromRequestFile, (int)ClassId.EXCEPTION_HANDLER, (int)ExceptionHandlerMethod.GET_KEY);
                     var messageEx = Marshal.PtrToStringAnsi(messageExPtr);
                     var typeEx    = Marshal.PtrToStringAnsi(typeExPtr);
                     
@@ -45,7 +45,7 @@ namespace obbeto
             }
             finally 
             {
-                NativeMethods.freeExceptionHandler(excptrFromRequest);    
+                NativeMethods.freeExceptionHandler(excptrFromRequestFile);    
             }
         }
 
@@ -53,13 +53,13 @@ namespace obbeto
         {
             NativeMethods.ClassCall(handle, (int)ClassId.REQUEST_FILE, (int)RequestFileMethod.CONFIGURATION_SET_IMAGE, data);
             
-            var excptrFromRequest = NativeMethods.ClassCall(handle, (int)ClassId.REQUEST_FILE, (int)RequestFileMethod.GET_EXCEPTION);
+            var excptrFromRequestFile = NativeMethods.ClassCall(handle, (int)ClassId.REQUEST_FILE, (int)RequestFileMethod.GET_EXCEPTION);
             try 
             {
-                if (NativeMethods.ClassCall(excptrFromRequest, (int)ClassId.EXCEPTION_HANDLER, (int)ExceptionHandlerMethod.EMPTY).ToInt32() == 0)
+                if (NativeMethods.ClassCall(excptrFromRequestFile, (int)ClassId.EXCEPTION_HANDLER, (int)ExceptionHandlerMethod.EMPTY).ToInt32() == 0)
                 {
-                    var messageExPtr = NativeMethods.ClassCall(excptrFromRequest, (int)ClassId.EXCEPTION_HANDLER, (int)ExceptionHandlerMethod.GET_MESSAGE);
-                    var typeExPtr    = NativeMethods.ClassCall(excptrFromRequest, (int)ClassId.EXCEPTION_HANDLER, (int)ExceptionHandlerMethod.GET_KEY);
+                    var messageExPtr = NativeMethods.ClassCall(excptrFromRequestFile, (int)ClassId.EXCEPTION_HANDLER, (int)ExceptionHandlerMethod.GET_MESSAGE);
+                    var typeExPtr    = NativeMethods.ClassCall(excptrFromRequestFile, (int)ClassId.EXCEPTION_HANDLER, (int)ExceptionHandlerMethod.GET_KEY);
                     var messageEx = Marshal.PtrToStringAnsi(messageExPtr);
                     var typeEx    = Marshal.PtrToStringAnsi(typeExPtr);
                     
@@ -68,7 +68,7 @@ namespace obbeto
             }
             finally 
             {
-                NativeMethods.freeExceptionHandler(excptrFromRequest);    
+                NativeMethods.freeExceptionHandler(excptrFromRequestFile);    
             }
         }
         
@@ -76,13 +76,13 @@ namespace obbeto
         {
             NativeMethods.ClassCall(handle, (int)ClassId.REQUEST_FILE, (int)RequestFileMethod.CONFIGURATION_SET_IMAGE_FROM_PATH, path);
             
-            var excptrFromRequest = NativeMethods.ClassCall(handle, (int)ClassId.REQUEST_FILE, (int)RequestFileMethod.GET_EXCEPTION);
+            var excptrFromRequestFile = NativeMethods.ClassCall(handle, (int)ClassId.REQUEST_FILE, (int)RequestFileMethod.GET_EXCEPTION);
             try 
             {
-                if (NativeMethods.ClassCall(excptrFromRequest, (int)ClassId.EXCEPTION_HANDLER, (int)ExceptionHandlerMethod.EMPTY).ToInt32() == 0)
+                if (NativeMethods.ClassCall(excptrFromRequestFile, (int)ClassId.EXCEPTION_HANDLER, (int)ExceptionHandlerMethod.EMPTY).ToInt32() == 0)
                 {
-                    var messageExPtr = NativeMethods.ClassCall(excptrFromRequest, (int)ClassId.EXCEPTION_HANDLER, (int)ExceptionHandlerMethod.GET_MESSAGE);
-                    var typeExPtr    = NativeMethods.ClassCall(excptrFromRequest, (int)ClassId.EXCEPTION_HANDLER, (int)ExceptionHandlerMethod.GET_KEY);
+                    var messageExPtr = NativeMethods.ClassCall(excptrFromRequestFile, (int)ClassId.EXCEPTION_HANDLER, (int)ExceptionHandlerMethod.GET_MESSAGE);
+                    var typeExPtr    = NativeMethods.ClassCall(excptrFromRequestFile, (int)ClassId.EXCEPTION_HANDLER, (int)ExceptionHandlerMethod.GET_KEY);
                     var messageEx = Marshal.PtrToStringAnsi(messageExPtr);
                     var typeEx    = Marshal.PtrToStringAnsi(typeExPtr);
                     
@@ -91,7 +91,7 @@ namespace obbeto
             }
             finally 
             {
-                NativeMethods.freeExceptionHandler(excptrFromRequest);    
+                NativeMethods.freeExceptionHandler(excptrFromRequestFile);    
             }
         }
 

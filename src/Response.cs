@@ -48,8 +48,8 @@ namespace obbeto
         {
             // The count is carried in the pointer value. ToInt32 throws OverflowException on a
             // 64-bit process if it exceeds int range.
-            IntPtr sizeFromStoreResponse = NativeMethods.ClassCall(handle, (int)ClassId.RESPONSE, (int)ResponseMethod.RESULTS_SIZE);
-            return sizeFromStoreResponse.ToInt32();
+            IntPtr sizeFromResponse = NativeMethods.ClassCall(handle, (int)ClassId.RESPONSE, (int)ResponseMethod.RESULTS_SIZE);
+            return sizeFromResponse.ToInt32();
         }
 
         public ValriFenResourceManager_UsingClauseRequired Manager { get; set; }
