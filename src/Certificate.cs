@@ -47,16 +47,13 @@ namespace obbeto
 
         public String GetFingerprint()
         {
-            IntPtr resultPrt = NativeMethods.ClassCall(handle, (int)ClassId.CERT, (int)CertMethod.GET_FINGERPRINT);
-            return Marshal.PtrToStringAnsi(resultPrt);
+            return Marshal.PtrToStringAnsi(NativeMethods.ClassCall(handle, (int)ClassId.CERT, (int)CertMethod.GET_FINGERPRINT));
         }    
 
         public Boolean GetValueAsBoolean(String flag)
         {
-            IntPtr resultPrt = NativeMethods.ClassCall(handle, (int)ClassId.CERT, (int)CertMethod.GET_VALUE_AS_BOOLEAN, flag);
-            Int32 resultVar = resultPrt.ToInt32();
             // Only exactly 1 counts as true. Zero, negative or any other value gives false.
-            return resultVar == 1; // true 
+            return NativeMethods.ClassCall(handle, (int)ClassId.CERT, (int)CertMethod.GET_VALUE_AS_BOOLEAN, flag).ToInt32() == 1;
         }
 
         public Result GetBytes()

@@ -302,8 +302,7 @@ namespace obbeto
                 // The local lives on the stack, so its address is valid only until this method
                 // returns; the native call must not keep it.
                 int zero = 0;
-                IntPtr nullPtr = IntPtr.Zero;
-                return ClassCall(ptr, classId, method, nullPtr, (IntPtr)(&zero));
+                return ClassCall(ptr, classId, method, IntPtr.Zero, (IntPtr)(&zero));
             }
 
             // Pinning keeps the garbage collector from moving the array while native code reads

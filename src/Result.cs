@@ -46,8 +46,7 @@ namespace obbeto
 
         public string EncodeToBase64()
         {
-            IntPtr resultCharPtr = NativeMethods.ClassCall(handle, (int)ClassId.RESULT, (int)ResultMethod.ENCODE_TO_BASE64);
-            return Marshal.PtrToStringAnsi(resultCharPtr);
+            return Marshal.PtrToStringAnsi(NativeMethods.ClassCall(handle, (int)ClassId.RESULT, (int)ResultMethod.ENCODE_TO_BASE64));
         }
 
         public byte[] GetData()
