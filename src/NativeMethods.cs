@@ -15,12 +15,12 @@ namespace obbeto
         /* ============================
          *  Class IDs
          * ============================ */
+        /// <summary>
+        /// These values are sent as the classId argument of ClassCall and must match the native
+        /// side exactly; renumbering breaks every dispatch.
+        /// </summary>
         public enum ClassId
         {
-            /// <summary>
-            /// These values are sent as the classId argument of ClassCall and must match the native
-            /// side exactly; renumbering breaks every dispatch.
-            /// </summary>
             CERT_STORE = 1,
             CERT = 2,
             EXCEPTION_HANDLER = 3,
@@ -35,12 +35,12 @@ namespace obbeto
         /* ============================
          *  CertStore methods
          * ============================ */
+        /// <summary>
+        /// Method ids are scoped per class: the same number means a different operation under
+        /// another class id, so always pair a method enum with its own ClassId.
+        /// </summary>
         public enum CertStoreMethod
         {
-            /// <summary>
-            /// Method ids are scoped per class: the same number means a different operation under
-            /// another class id, so always pair a method enum with its own ClassId.
-            /// </summary>
             GET_CERTIFICATES = 1,
             GET_CERTIFICATE_BY_FINGERPRINT = 2,
             GET_CERTIFICATES_FROM_FILE_PATH = 3,
