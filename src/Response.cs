@@ -48,8 +48,7 @@ namespace obbeto
         {
             // The count is carried in the pointer value. ToInt32 throws OverflowException on a
             // 64-bit process if it exceeds int range.
-            IntPtr sizeFromResponse = NativeMethods.ClassCall(handle, (int)ClassId.RESPONSE, (int)ResponseMethod.RESULTS_SIZE);
-            return sizeFromResponse.ToInt32();
+            return NativeMethods.ClassCall(handle, (int)ClassId.RESPONSE, (int)ResponseMethod.RESULTS_SIZE).ToInt32();
         }
 
         public ValriFenResourceManager_UsingClauseRequired Manager { get; set; }

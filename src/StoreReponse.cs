@@ -55,8 +55,7 @@ namespace obbeto
         {
             // The count comes back in the pointer value. On a 64-bit process ToInt32 throws
             // OverflowException if it does not fit in an int.
-            IntPtr sizeFromStoreResponse = NativeMethods.ClassCall(handle, (int)ClassId.STORE_RESPONSE, (int)StoreResponseMethod.CERTIFICATES_SIZE);
-            return sizeFromStoreResponse.ToInt32();
+            return NativeMethods.ClassCall(handle, (int)ClassId.STORE_RESPONSE, (int)StoreResponseMethod.CERTIFICATES_SIZE).ToInt32();
         }
 
         protected override bool ReleaseHandle()
